@@ -1,0 +1,56 @@
+#!/usr/bin/env bash
+# ./run.sh start  installs what is missing, builds, and serves Back end on http://127.0.0.1:8080
+#                 with all it needs (MariaDB, the SQL Server stand-in) until stopped.
+# ./run.sh test   starts the same in the background, then builds and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$PWD
+run=$root/.run
+
+install() {
+    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server"
+    if ! dpkg -s $packages > /dev/null 2>&1; then
+        apt-get update -q
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -q $packages
+    fi
+}
+
+wait_for() { # command... : retries it for up to two minutes
+    for _ in $(seq 240); do "$@" > /dev/null 2>&1 && return 0; sleep 0.5; done
+    echo "gave up waiting for: $*" >&2
+    return 1
+}
+
+start() {
+    install
+    dotnet build src -nologo -v q
+    dotnet build stubs/SqlServer -nologo -v q -o "$run/sqlserver"
+    mkdir -p "$run/log"
+    trap 'kill $(jobs -p) 2> /dev/null; wait' EXIT
+    trap 'exit 0' TERM INT
+
+    [ -d "$run/mariadb" ] || mariadb-install-db --datadir="$run/mariadb" --user=root --auth-root-authentication-method=normal > "$run/log/mariadb-install.log"
+    mariadbd --datadir="$run/mariadb" --socket="$run/mysqld.sock" --skip-networking --user=root > "$run/log/mariadb.log" 2>&1 &
+    wait_for mariadb -S "$run/mysqld.sock" -uroot -e "SELECT 1"
+    mariadb -S "$run/mysqld.sock" -uroot < db/schema.sql
+
+    dotnet "$run/sqlserver/SqlServer.dll" 14330 "Server=$run/mysqld.sock;Protocol=Unix;User ID=root" > "$run/log/sqlserver.log" 2>&1 &
+
+    sed "s|@ROOT@|$root|g; s|@RUN@|$run|g" nginx.conf > "$run/nginx.conf"
+    fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > "$run/log/fastcgi.log" 2>&1 &
+    nginx -c "$run/nginx.conf" &
+    wait_for curl -sf "http://127.0.0.1:8080/Service1.svc/CreateToken?Userid="
+    echo "Back end serves http://127.0.0.1:8080/Service1.svc"
+    wait
+}
+
+case "${1:-}" in
+    start) start ;;
+    test)
+        "$0" start &
+        trap 'kill $! 2> /dev/null; wait' EXIT
+        wait_for curl -sf "http://127.0.0.1:8080/Service1.svc/CreateToken?Userid="
+        dotnet test tests -nologo
+        ;;
+    *) echo "usage: $0 start|test" >&2; exit 2 ;;
+esac
