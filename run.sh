@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # ./run.sh start  installs what is missing, builds, and serves Back end on http://127.0.0.1:8080
-#                 with all it needs (MariaDB, the SQL Server stand-in) until stopped.
+#                 with all it needs (MariaDB, the SQL Server, SMTP and SMS stand-ins) until stopped.
 # ./run.sh test   starts the same in the background, then builds and runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -8,7 +8,7 @@ root=$PWD
 run=$root/.run
 
 install() {
-    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server"
+    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd"
     if ! dpkg -s $packages > /dev/null 2>&1; then
         apt-get update -q
         DEBIAN_FRONTEND=noninteractive apt-get install -y -q $packages
@@ -35,6 +35,9 @@ start() {
     mariadb -S "$run/mysqld.sock" -uroot < db/schema.sql
 
     dotnet "$run/sqlserver/SqlServer.dll" 14330 "Server=$run/mysqld.sock;Protocol=Unix;User ID=root" > "$run/log/sqlserver.log" 2>&1 &
+
+    /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" > "$run/log/smtp.log" 2>&1 &
+    /usr/bin/python3 stubs/sms_gateway.py 8025 "$run/sms.log" > "$run/log/sms.log" 2>&1 &
 
     sed "s|@ROOT@|$root|g; s|@RUN@|$run|g" nginx.conf > "$run/nginx.conf"
     fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > "$run/log/fastcgi.log" 2>&1 &

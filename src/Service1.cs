@@ -162,7 +162,7 @@ namespace LorneRex
         {
             try
             {
-                using (SmtpClient smtp = new SmtpClient("smtp.rediffmailpro.com", 587))
+                using (SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["str_smtp_host"], int.Parse(ConfigurationManager.AppSettings["str_smtp_port"])))
                 {
                     smtp.Credentials = new NetworkCredential("license@northwind-diagnostics.example", "<SMTP_PASSWORD>"); 
                     smtp.EnableSsl = false;
@@ -578,7 +578,7 @@ namespace LorneRex
                     { "sender", "<SENDER_ID>" }
                 };
 
-                var response = wb.UploadValues("https://api.textlocal.in/send/", data);
+                var response = wb.UploadValues(ConfigurationManager.AppSettings["str_sms_url"], data);
                 return Encoding.UTF8.GetString(response);
             }
 

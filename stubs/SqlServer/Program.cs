@@ -108,6 +108,7 @@ static class Tds
         }
         catch (Exception ex)
         {
+            Console.Error.WriteLine($"{procedure}: {ex.Message}");
             return Message(w =>
             {
                 Token(w, 0xAA, t =>
