@@ -8,7 +8,7 @@ root=$PWD
 run=$root/.run
 
 install() {
-    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd"
+    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd openssl"
     if ! dpkg -s $packages > /dev/null 2>&1; then
         apt-get update -q
         DEBIAN_FRONTEND=noninteractive apt-get install -y -q $packages
@@ -38,6 +38,16 @@ start() {
 
     /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" > "$run/log/smtp.log" 2>&1 &
     /usr/bin/python3 stubs/sms_gateway.py 8025 "$run/sms.log" > "$run/log/sms.log" 2>&1 &
+
+    # A throwaway service-account key, in place of the real one, that the storage links are signed with.
+    local key=src/northwind-software-management-firebase-adminsdk.json
+    if [ ! -f "$key" ]; then
+        openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$run/storage-key.pem" 2> /dev/null
+        /usr/bin/python3 -c 'import json, sys; print(json.dumps({"type": "service_account", "project_id": "lornerex-local",
+            "private_key_id": "local", "private_key": open(sys.argv[1]).read(), "client_id": "1",
+            "client_email": "downloads@lornerex-local.iam.gserviceaccount.com", "token_uri": "https://oauth2.googleapis.com/token"}))' \
+            "$run/storage-key.pem" > "$key"
+    fi
 
     sed "s|@ROOT@|$root|g; s|@RUN@|$run|g" nginx.conf > "$run/nginx.conf"
     fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > "$run/log/fastcgi.log" 2>&1 &

@@ -250,3 +250,46 @@ BEGIN
 END//
 
 DELIMITER ;
+
+-- Datasets: an ECU's datasets, the employees each one is for, and where each file of a dataset
+-- lies in Cloud Storage. The names come back in one row, joined by commas.
+
+CREATE TABLE IF NOT EXISTS dataset (
+    dataset VARCHAR(100) PRIMARY KEY,
+    ecu VARCHAR(50) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS dataset_employee (
+    dataset VARCHAR(100) NOT NULL,
+    employee_code VARCHAR(50) NOT NULL,
+    PRIMARY KEY (dataset, employee_code)
+);
+
+CREATE TABLE IF NOT EXISTS dataset_file (
+    dataset VARCHAR(100) NOT NULL,
+    file_name VARCHAR(100) NOT NULL,
+    bucket VARCHAR(100) NOT NULL,
+    object_path VARCHAR(255) NOT NULL,
+    PRIMARY KEY (dataset, file_name)
+);
+
+DELIMITER //
+
+CREATE OR REPLACE PROCEDURE GetAllDatasetNamesForWorkshop(EcuName VARCHAR(50))
+BEGIN
+    SELECT GROUP_CONCAT(dataset ORDER BY dataset) FROM dataset WHERE ecu = EcuName HAVING COUNT(*) > 0;
+END//
+
+CREATE OR REPLACE PROCEDURE GetDatasetNameForEmployee(EcuName VARCHAR(50), EmployeeId VARCHAR(50))
+BEGIN
+    SELECT GROUP_CONCAT(d.dataset ORDER BY d.dataset) FROM dataset d
+        JOIN dataset_employee e ON e.dataset = d.dataset
+        WHERE d.ecu = EcuName AND e.employee_code = EmployeeId HAVING COUNT(*) > 0;
+END//
+
+CREATE OR REPLACE PROCEDURE GetDatasetFilePath(DatasetName VARCHAR(100), FileName VARCHAR(100))
+BEGIN
+    SELECT CONCAT(bucket, ',', object_path) FROM dataset_file WHERE dataset = DatasetName AND file_name = FileName;
+END//
+
+DELIMITER ;

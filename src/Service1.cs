@@ -816,7 +816,7 @@ namespace LorneRex
                     return returnvalue;
                 }
 
-                string keyPath = HostingEnvironment.MapPath("~"+ "/northwind-software-management-firebase-adminsdk.json");
+                string keyPath = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "northwind-software-management-firebase-adminsdk.json");
                 bool pathExists = System.IO.File.Exists(keyPath);
                 if (!pathExists)
                 {
@@ -1855,7 +1855,7 @@ namespace LorneRex
                             returnvalue = "fail";
                             return returnvalue;
                         }
-                        string keyPath = HostingEnvironment.MapPath("~"+"/northwind-software-management-firebase-adminsdk.json");
+                        string keyPath = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "northwind-software-management-firebase-adminsdk.json");
                         bool pathExists = System.IO.File.Exists(keyPath);
                         if (!pathExists)
                         {

@@ -23,4 +23,15 @@ public class FirmwareTests
         Assert.Equal(latest, Service.CallAs("CheckLatestVersion", "Workshopid", workshop, ("Currentversion", older)));
         Assert.Equal("update not required", Service.CallAs("CheckLatestVersion", "Workshopid", workshop, ("Currentversion", latest)));
     }
+
+    [Fact]
+    public void FirmwareFileIsASignedLinkToItsObject()
+    {
+        var version = AddVersion();
+        var link = Service.CallAs("GetFirmwareFile", "Workshopid", Service.NewId("W"), ("Version", version));
+        Assert.StartsWith($"https://storage.googleapis.com/firmware-bucket/al/{version}.bin?", link);
+        Assert.Contains("X-Goog-Expires=300&", link);
+        Assert.Matches("X-Goog-Signature=[0-9a-f]{512}$", link);
+        Assert.Equal("fail", Service.CallAs("GetFirmwareFile", "Workshopid", Service.NewId("W"), ("Version", "missing")));
+    }
 }
