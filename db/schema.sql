@@ -293,3 +293,101 @@ BEGIN
 END//
 
 DELIMITER ;
+
+-- Tool assignment: a tool holds at most two IMEI numbers; where one is assigned, the tool goes
+-- to the workshop, and the workshop gets the permitted activities.
+
+DELIMITER //
+
+CREATE OR REPLACE PROCEDURE AssignImeiToTool(tool_serial_no VARCHAR(50), imei_no VARCHAR(50), workshop_id VARCHAR(50),
+    permitted_activities VARCHAR(255), OUT result VARCHAR(255))
+BEGIN
+    DECLARE tools INT;
+    DECLARE first_imei, second_imei VARCHAR(50);
+    SELECT COUNT(*), MAX(imei1), MAX(imei2) INTO tools, first_imei, second_imei FROM tool WHERE serial_no = tool_serial_no;
+    IF tools = 0 THEN
+        SET result = 'Tool serial number is not present.';
+    ELSEIF imei_no = first_imei AND second_imei IS NULL THEN
+        SET result = 'Provided IMEI number is already assigned to the tool.';
+    ELSEIF imei_no IN (first_imei, second_imei) THEN
+        SET result = 'Provided IMEI number matches one of the already assigned IMEI numbers.';
+    ELSEIF second_imei IS NOT NULL THEN
+        SET result = 'Two IMEI numbers are already assigned to the tool.';
+    ELSE
+        IF first_imei IS NULL THEN
+            SET first_imei = imei_no;
+        ELSE
+            SET second_imei = imei_no;
+        END IF;
+        UPDATE tool SET imei1 = first_imei, imei2 = second_imei, workshop = workshop_id WHERE serial_no = tool_serial_no;
+        INSERT INTO workshop (workshop_code, activities) VALUES (workshop_id, permitted_activities)
+            ON DUPLICATE KEY UPDATE activities = permitted_activities;
+        SET result = 'Assigning the IMEI number to the tool as no IMEI number is assigned or only one is assigned.';
+    END IF;
+END//
+
+DELIMITER ;
+
+-- Reports: software updates, flashing and DTC reports, each row as the service sends it.
+
+CREATE TABLE IF NOT EXISTS sft_update_log (
+    dealer_code VARCHAR(50),
+    version_no VARCHAR(50),
+    device_imei VARCHAR(50),
+    device_mac VARCHAR(50),
+    inserted_on VARCHAR(50)
+);
+
+CREATE TABLE IF NOT EXISTS flashing_report (
+    vin_no VARCHAR(50),
+    time_stamp VARCHAR(50),
+    ecu VARCHAR(50),
+    dataset VARCHAR(100),
+    tact_time VARCHAR(50),
+    flashing_status VARCHAR(50),
+    dtc_codes TEXT,
+    dealer_code VARCHAR(50),
+    tool_serial VARCHAR(50)
+);
+
+CREATE TABLE IF NOT EXISTS dtc_report (
+    workshop_code VARCHAR(50),
+    dtc_codes TEXT,
+    ecu VARCHAR(50),
+    vin_no VARCHAR(50),
+    device_imei VARCHAR(50),
+    device_mac VARCHAR(50),
+    tool_serial VARCHAR(50)
+);
+
+DELIMITER //
+
+CREATE OR REPLACE PROCEDURE InsertSftUpdateLog(Dealerid VARCHAR(50), Version VARCHAR(50), Iemi VARCHAR(50), Macid VARCHAR(50), InsertedOn VARCHAR(50))
+BEGIN
+    INSERT INTO sft_update_log VALUES (Dealerid, Version, Iemi, Macid, InsertedOn);
+END//
+
+CREATE OR REPLACE PROCEDURE InsertFlashingAndDtcReport(Vin VARCHAR(50), TimeStamp VARCHAR(50), EcuName VARCHAR(50), DatasetName VARCHAR(100),
+    TactTime VARCHAR(50), FlashingStatus VARCHAR(50), Dtc TEXT, DealerId VARCHAR(50))
+BEGIN
+    INSERT INTO flashing_report VALUES (Vin, TimeStamp, EcuName, DatasetName, TactTime, FlashingStatus, Dtc, DealerId, NULL);
+END//
+
+CREATE OR REPLACE PROCEDURE InsertFlashingReportNew(Vin VARCHAR(50), TimeStamp VARCHAR(50), EcuName VARCHAR(50), DatasetName VARCHAR(100),
+    TactTime VARCHAR(50), FlashingStatus VARCHAR(50), Dtc TEXT, DealerId VARCHAR(50), ToolSerialNo VARCHAR(50))
+BEGIN
+    INSERT INTO flashing_report VALUES (Vin, TimeStamp, EcuName, DatasetName, TactTime, FlashingStatus, Dtc, DealerId, ToolSerialNo);
+END//
+
+CREATE OR REPLACE PROCEDURE InsertDtc(WorkshopId VARCHAR(50), DtcCodes TEXT, EcuName VARCHAR(50), Vin VARCHAR(50), Iemi VARCHAR(50), MacId VARCHAR(50))
+BEGIN
+    INSERT INTO dtc_report VALUES (WorkshopId, DtcCodes, EcuName, Vin, Iemi, MacId, NULL);
+END//
+
+CREATE OR REPLACE PROCEDURE InsertDtcWithToolSerialNo(WorkshopId VARCHAR(50), DtcCodes TEXT, EcuName VARCHAR(50), Vin VARCHAR(50),
+    Iemi VARCHAR(50), MacId VARCHAR(50), ToolSerialNo VARCHAR(50))
+BEGIN
+    INSERT INTO dtc_report VALUES (WorkshopId, DtcCodes, EcuName, Vin, Iemi, MacId, ToolSerialNo);
+END//
+
+DELIMITER ;
