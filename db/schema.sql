@@ -83,7 +83,7 @@ DELIMITER ;
 
 -- Dealers and employees: col 0 says whether the record is enabled; their passwords; and, per
 -- id, IMEI and MAC, the OTP record (col 0 locked, col 1 since when) and a log of each send.
--- The sends counted are those since the lock time, which the first send sets.
+-- The sends counted are those since the last lock, which clears them.
 
 CREATE TABLE IF NOT EXISTS dealer (
     dealer_code VARCHAR(50) PRIMARY KEY,
@@ -103,16 +103,16 @@ CREATE TABLE IF NOT EXISTS dealer_password (
 CREATE TABLE IF NOT EXISTS dealer_otp (
     dealer_code VARCHAR(50) NOT NULL,
     device_imei VARCHAR(50) NOT NULL,
-    mac VARCHAR(50) NOT NULL,
+    device_mac VARCHAR(50) NOT NULL,
     locked INT NOT NULL DEFAULT 0,
     lock_time DATETIME NOT NULL,
-    PRIMARY KEY (dealer_code, device_imei, mac)
+    PRIMARY KEY (dealer_code, device_imei, device_mac)
 );
 
 CREATE TABLE IF NOT EXISTS dealer_otp_log (
     dealer_code VARCHAR(50) NOT NULL,
     device_imei VARCHAR(50) NOT NULL,
-    mac VARCHAR(50) NOT NULL,
+    device_mac VARCHAR(50) NOT NULL,
     sent_on DATETIME NOT NULL
 );
 
@@ -134,16 +134,16 @@ CREATE TABLE IF NOT EXISTS employee_password (
 CREATE TABLE IF NOT EXISTS employee_otp (
     employee_code VARCHAR(50) NOT NULL,
     device_imei VARCHAR(50) NOT NULL,
-    mac VARCHAR(50) NOT NULL,
+    device_mac VARCHAR(50) NOT NULL,
     locked INT NOT NULL DEFAULT 0,
     lock_time DATETIME NOT NULL,
-    PRIMARY KEY (employee_code, device_imei, mac)
+    PRIMARY KEY (employee_code, device_imei, device_mac)
 );
 
 CREATE TABLE IF NOT EXISTS employee_otp_log (
     employee_code VARCHAR(50) NOT NULL,
     device_imei VARCHAR(50) NOT NULL,
-    mac VARCHAR(50) NOT NULL,
+    device_mac VARCHAR(50) NOT NULL,
     sent_on DATETIME NOT NULL
 );
 
@@ -166,37 +166,36 @@ END//
 
 CREATE OR REPLACE PROCEDURE DealerOtpLock(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    SELECT locked, lock_time FROM dealer_otp WHERE dealer_code = Id AND device_imei = Imei AND mac = MacId;
+    SELECT locked, lock_time FROM dealer_otp WHERE dealer_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE DealerOtpCount(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50), dateTime DATETIME)
 BEGIN
     DECLARE sends INT;
-    SELECT COUNT(*) INTO sends FROM dealer_otp_log l
-        JOIN dealer_otp o ON o.dealer_code = l.dealer_code AND o.device_imei = l.device_imei AND o.mac = l.mac
-        WHERE l.dealer_code = Id AND l.device_imei = Imei AND l.mac = MacId AND l.sent_on BETWEEN o.lock_time AND dateTime;
+    SELECT COUNT(*) INTO sends FROM dealer_otp_log WHERE dealer_code = Id AND device_imei = Imei AND device_mac = MacId AND sent_on <= dateTime;
     SELECT sends;
 END//
 
 CREATE OR REPLACE PROCEDURE UpdateDealerOtpLock(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    UPDATE dealer_otp SET locked = 1, lock_time = NOW() WHERE dealer_code = Id AND device_imei = Imei AND mac = MacId;
+    UPDATE dealer_otp SET locked = 1, lock_time = NOW() WHERE dealer_code = Id AND device_imei = Imei AND device_mac = MacId;
+    DELETE FROM dealer_otp_log WHERE dealer_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE WorkshopId(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    SELECT dealer_code FROM dealer_otp WHERE dealer_code = Id AND device_imei = Imei AND mac = MacId;
+    SELECT dealer_code FROM dealer_otp WHERE dealer_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE UpdateOtp(LoginTime DATETIME, Imei VARCHAR(50), MacId VARCHAR(50), Id VARCHAR(50))
 BEGIN
-    INSERT INTO dealer_otp_log (dealer_code, device_imei, mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO dealer_otp_log (dealer_code, device_imei, device_mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
 END//
 
 CREATE OR REPLACE PROCEDURE InsertDealerData(LoginTime DATETIME, Imei VARCHAR(50), MacId VARCHAR(50), Id VARCHAR(50))
 BEGIN
-    INSERT INTO dealer_otp (dealer_code, device_imei, mac, lock_time) VALUES (Id, Imei, MacId, LoginTime);
-    INSERT INTO dealer_otp_log (dealer_code, device_imei, mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO dealer_otp (dealer_code, device_imei, device_mac, lock_time) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO dealer_otp_log (dealer_code, device_imei, device_mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
 END//
 
 CREATE OR REPLACE PROCEDURE GetEmployeeDetailsById(EmployeeId VARCHAR(50))
@@ -216,37 +215,36 @@ END//
 
 CREATE OR REPLACE PROCEDURE EmployeeOtpLock(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    SELECT locked, lock_time FROM employee_otp WHERE employee_code = Id AND device_imei = Imei AND mac = MacId;
+    SELECT locked, lock_time FROM employee_otp WHERE employee_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE EmployeeOtpCount(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50), dateTime DATETIME)
 BEGIN
     DECLARE sends INT;
-    SELECT COUNT(*) INTO sends FROM employee_otp_log l
-        JOIN employee_otp o ON o.employee_code = l.employee_code AND o.device_imei = l.device_imei AND o.mac = l.mac
-        WHERE l.employee_code = Id AND l.device_imei = Imei AND l.mac = MacId AND l.sent_on BETWEEN o.lock_time AND dateTime;
+    SELECT COUNT(*) INTO sends FROM employee_otp_log WHERE employee_code = Id AND device_imei = Imei AND device_mac = MacId AND sent_on <= dateTime;
     SELECT sends;
 END//
 
 CREATE OR REPLACE PROCEDURE UpdateEmployeeOtpLock(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    UPDATE employee_otp SET locked = 1, lock_time = NOW() WHERE employee_code = Id AND device_imei = Imei AND mac = MacId;
+    UPDATE employee_otp SET locked = 1, lock_time = NOW() WHERE employee_code = Id AND device_imei = Imei AND device_mac = MacId;
+    DELETE FROM employee_otp_log WHERE employee_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE EmployeeId(Id VARCHAR(50), Imei VARCHAR(50), MacId VARCHAR(50))
 BEGIN
-    SELECT employee_code FROM employee_otp WHERE employee_code = Id AND device_imei = Imei AND mac = MacId;
+    SELECT employee_code FROM employee_otp WHERE employee_code = Id AND device_imei = Imei AND device_mac = MacId;
 END//
 
 CREATE OR REPLACE PROCEDURE UpdateEmployeeOtp(LoginTime DATETIME, Imei VARCHAR(50), MacId VARCHAR(50), Id VARCHAR(50))
 BEGIN
-    INSERT INTO employee_otp_log (employee_code, device_imei, mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO employee_otp_log (employee_code, device_imei, device_mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
 END//
 
 CREATE OR REPLACE PROCEDURE InsertEmployeedata(LoginTime DATETIME, Imei VARCHAR(50), MacId VARCHAR(50), Id VARCHAR(50))
 BEGIN
-    INSERT INTO employee_otp (employee_code, device_imei, mac, lock_time) VALUES (Id, Imei, MacId, LoginTime);
-    INSERT INTO employee_otp_log (employee_code, device_imei, mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO employee_otp (employee_code, device_imei, device_mac, lock_time) VALUES (Id, Imei, MacId, LoginTime);
+    INSERT INTO employee_otp_log (employee_code, device_imei, device_mac, sent_on) VALUES (Id, Imei, MacId, LoginTime);
 END//
 
 DELIMITER ;

@@ -71,8 +71,7 @@ public class SignInTests
         Assert.Equal("otp_lock,30", Call(kind, kind.Resend, id, token));
 
         // 31 minutes pass.
-        Service.Sql("lornerex", $"UPDATE {kind.Table}_otp SET lock_time = lock_time - INTERVAL 31 MINUTE WHERE {kind.Table}_code = @p0;" +
-            $"UPDATE {kind.Table}_otp_log SET sent_on = sent_on - INTERVAL 31 MINUTE WHERE {kind.Table}_code = @p0", id);
+        Service.Sql("lornerex", $"UPDATE {kind.Table}_otp SET lock_time = lock_time - INTERVAL 31 MINUTE WHERE {kind.Table}_code = @p0", id);
         Assert.Equal("success", Call(kind, kind.Resend, id, token));
         Assert.Equal(7, MailedPasswords(email).Count);
     }
