@@ -8,7 +8,7 @@ root=$PWD
 run=$root/.run
 
 install() {
-    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd openssl"
+    local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd openssl curl"
     if ! dpkg -s $packages > /dev/null 2>&1; then
         apt-get update -q
         DEBIAN_FRONTEND=noninteractive apt-get install -y -q $packages

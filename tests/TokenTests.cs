@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+
 public class TokenTests
 {
     [Fact]
@@ -42,5 +45,16 @@ public class TokenTests
         Assert.Equal("Workshop id is not present", Service.CallAs("GetPermittedActivities", "Workshopid", workshop));
         Service.Sql("lornerex", "INSERT INTO workshop (workshop_code, activities) VALUES (@p0, 'DTC,Adjustment')", workshop);
         Assert.Equal("DTC,Adjustment", Service.CallAs("GetPermittedActivities", "Workshopid", workshop));
+    }
+
+    [Fact]
+    public void TokenTimesOutAfterAnHour()
+    {
+        string workshop = Service.NewId("W");
+        var made = DateTime.Now.AddMinutes(-61).ToString("yyyy-MM-dd HH:mm:ss");
+        using var des = DES.Create();
+        des.Key = Encoding.UTF8.GetBytes("abcdefgh");
+        var token = Convert.ToBase64String(des.EncryptCbc(Encoding.UTF8.GetBytes($"{workshop},OEM.EXAMPLE,{Guid.NewGuid()},{made}"), Encoding.UTF8.GetBytes("hgfedcba")));
+        Assert.Equal("Timeout", Service.Call("GetPermittedActivities", ("Workshopid", workshop), ("Iemi", "IMEI1"), ("Macid", "MAC1"), ("Token", token)));
     }
 }
