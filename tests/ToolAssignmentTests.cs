@@ -25,4 +25,12 @@ public class ToolAssignmentTests
     {
         Assert.Equal("Tool serial number is not present.", Assign(Service.NewId("W"), "IMEI1", Service.NewId("T")));
     }
+
+    [Fact]
+    public void DatabaseErrorReachesTheServiceAsASqlException()
+    {
+        var answer = Assign(Service.NewId("W"), "IMEI1", new string('T', 51));
+        Assert.StartsWith("System.Data.SqlClient.SqlException", answer);
+        Assert.Contains("Data too long for column 'tool_serial_no'", answer);
+    }
 }
