@@ -6,6 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 run=$root/.run
+ready="http://127.0.0.1:8080/Service1.svc/CreateToken?Userid="  # answers fail_null once the service runs
 
 install() {
     local packages="mono-runtime mono-fastcgi-server4 libmono-system-servicemodel-web4.0-cil libmono-system-data4.0-cil nginx mariadb-server python3-aiosmtpd openssl curl"
@@ -52,7 +53,7 @@ start() {
     sed "s|@ROOT@|$root|g; s|@RUN@|$run|g" nginx.conf > "$run/nginx.conf"
     fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > "$run/log/fastcgi.log" 2>&1 &
     nginx -c "$run/nginx.conf" &
-    wait_for curl -sf "http://127.0.0.1:8080/Service1.svc/CreateToken?Userid="
+    wait_for curl -sf "$ready"
     echo "Back end serves http://127.0.0.1:8080/Service1.svc"
     wait
 }
@@ -62,7 +63,7 @@ case "${1:-}" in
     test)
         "$0" start &
         trap 'kill $! 2> /dev/null; wait' EXIT
-        wait_for curl -sf "http://127.0.0.1:8080/Service1.svc/CreateToken?Userid="
+        wait_for curl -sf "$ready"
         dotnet test tests -nologo
         ;;
     *) echo "usage: $0 start|test" >&2; exit 2 ;;

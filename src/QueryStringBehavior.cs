@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;

@@ -20,9 +20,6 @@ public class SignInTests
         return (id, email, mobile);
     }
 
-    static string Call(Kind kind, string operation, string id, string token, params (string, string)[] values) =>
-        Service.Call(operation, new[] { (kind.IdField, id), ("Iemi", "IMEI1"), ("Macid", "MAC1"), ("Token", token) }.Concat(values).ToArray());
-
     static List<string> MailedPasswords(string email) =>
         Directory.GetFiles(Path.Combine(Service.Run, "mail", "new")).Select(File.ReadAllText)
             .Where(mail => mail.Contains("\nTo: " + email + "\n"))
@@ -38,14 +35,13 @@ public class SignInTests
     {
         var kind = Kinds[name];
         var (id, email, mobile) = Seed(kind, "India");
-        var token = Service.Token(id);
 
-        Assert.Equal("success", Call(kind, kind.Authenticate, id, token));
+        Assert.Equal("success", Service.CallAs(kind.Authenticate, kind.IdField, id));
         var password = Assert.Single(MailedPasswords(email));
         Assert.Contains("for your VCI Installer is " + password + " ", Assert.Single(TextedMessages(mobile)));
-        Assert.Equal("success", Call(kind, kind.Validate, id, token, ("Password", password)));
-        Assert.Equal("fail", Call(kind, kind.Validate, id, token, ("Password", password + "X")));
-        Assert.Equal("Already authenticated.Use the password to login", Call(kind, kind.Authenticate, id, token));
+        Assert.Equal("success", Service.CallAs(kind.Validate, kind.IdField, id, ("Password", password)));
+        Assert.Equal("fail", Service.CallAs(kind.Validate, kind.IdField, id, ("Password", password + "X")));
+        Assert.Equal("Already authenticated.Use the password to login", Service.CallAs(kind.Authenticate, kind.IdField, id));
     }
 
     [Theory, InlineData("dealer"), InlineData("employee")]
@@ -53,7 +49,7 @@ public class SignInTests
     {
         var kind = Kinds[name];
         var id = Service.NewId("S");
-        Assert.Equal(kind.NotFound, Call(kind, kind.Authenticate, id, Service.Token(id)));
+        Assert.Equal(kind.NotFound, Service.CallAs(kind.Authenticate, kind.IdField, id));
     }
 
     [Theory, InlineData("dealer"), InlineData("employee")]
@@ -61,18 +57,17 @@ public class SignInTests
     {
         var kind = Kinds[name];
         var (id, email, _) = Seed(kind, "Germany");
-        var token = Service.Token(id);
-        Assert.Equal("success", Call(kind, kind.Authenticate, id, token));
+        Assert.Equal("success", Service.CallAs(kind.Authenticate, kind.IdField, id));
         var password = MailedPasswords(email)[0];
 
-        for (int send = 1; send <= 5; send++) Assert.Equal("success", Call(kind, kind.Resend, id, token));
+        for (int send = 1; send <= 5; send++) Assert.Equal("success", Service.CallAs(kind.Resend, kind.IdField, id));
         Assert.Equal(Enumerable.Repeat(password, 6), MailedPasswords(email));
-        Assert.Equal("otp_lock ", Call(kind, kind.Resend, id, token));
-        Assert.Equal("otp_lock,30", Call(kind, kind.Resend, id, token));
+        Assert.Equal("otp_lock ", Service.CallAs(kind.Resend, kind.IdField, id));
+        Assert.Equal("otp_lock,30", Service.CallAs(kind.Resend, kind.IdField, id));
 
         // 31 minutes pass.
         Service.Sql("lornerex", $"UPDATE {kind.Table}_otp SET lock_time = lock_time - INTERVAL 31 MINUTE WHERE {kind.Table}_code = @p0", id);
-        Assert.Equal("success", Call(kind, kind.Resend, id, token));
+        Assert.Equal("success", Service.CallAs(kind.Resend, kind.IdField, id));
         Assert.Equal(7, MailedPasswords(email).Count);
     }
 }
