@@ -37,7 +37,15 @@ start() {
 
     dotnet "$run/sqlserver/SqlServer.dll" 14330 "Server=$run/mysqld.sock;Protocol=Unix;User ID=root" > "$run/log/sqlserver.log" 2>&1 &
 
-    /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" > "$run/log/smtp.log" 2>&1 &
+    # The mail server takes mail only over STARTTLS, with a certificate for localhost made here that Mono is told to trust.
+    if [ ! -f "$run/smtp-cert.pem" ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+            -keyout "$run/smtp-key.pem" -out "$run/smtp-cert.pem" 2> /dev/null
+    fi
+    local trust=~/.config/.mono/new-certs/Trust
+    mkdir -p "$trust"
+    cp "$run/smtp-cert.pem" "$trust/$(openssl x509 -hash -noout -in "$run/smtp-cert.pem").0"
+    /usr/bin/python3 stubs/mail_server.py 2525 "$run/smtp-cert.pem" "$run/smtp-key.pem" "$run/mail" > "$run/log/smtp.log" 2>&1 &
     /usr/bin/python3 stubs/sms_gateway.py 8025 "$run/sms.log" > "$run/log/sms.log" 2>&1 &
 
     # A throwaway service-account key, in place of the real one, that the storage links are signed with.

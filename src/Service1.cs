@@ -165,7 +165,7 @@ namespace LorneRex
                 using (SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["str_smtp_host"], int.Parse(ConfigurationManager.AppSettings["str_smtp_port"])))
                 {
                     smtp.Credentials = new NetworkCredential("license@northwind-diagnostics.example", "<SMTP_PASSWORD>"); 
-                    smtp.EnableSsl = false;
+                    smtp.EnableSsl = true;
 
                     using (MailMessage msg = new MailMessage())
                     {
@@ -651,8 +651,8 @@ namespace LorneRex
             string result = "";
 
             double minutes = endtime.Subtract(starttime).TotalMinutes;
-            //60 minutes time check
-            if (float.Parse(minutes.ToString()) > 60)
+            //60 minutes time check; a token dated after now is not one this service made
+            if (float.Parse(minutes.ToString()) > 60 || minutes < 0)
                 return "Timeout";
             else
             {
@@ -775,6 +775,18 @@ namespace LorneRex
                 if (Workshopid == null || Workshopid == "" || Iemi == null || Iemi == "" || Macid == null || Macid == "" || Token == null || Token == "" || Version == "" || Version == null)
                 {
                     returnvalue = "fail_null";
+                    return returnvalue;
+                }
+                string[] tokenvalue = Decode(Token).Trim().Split(',');
+                if (!tokenvalue[0].Equals(Workshopid) || !tokenvalue[1].Equals("OEM.EXAMPLE"))
+                {
+                    returnvalue = "fail_token";
+                    return returnvalue;
+                }
+                string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                if (secretkey != "KEYVALOK")
+                {
+                    returnvalue = secretkey;
                     return returnvalue;
                 }
 

@@ -33,5 +33,7 @@ public class FirmwareTests
         Assert.Contains("X-Goog-Expires=300&", link);
         Assert.Matches("X-Goog-Signature=[0-9a-f]{512}$", link);
         Assert.Equal("fail", Service.CallAs("GetFirmwareFile", "Workshopid", Service.NewId("W"), ("Version", "missing")));
+        var othersToken = Service.Token(Service.NewId("W"));
+        Assert.Equal("fail_token", Service.Call("GetFirmwareFile", ("Workshopid", Service.NewId("W")), ("Iemi", "IMEI1"), ("Macid", "MAC1"), ("Token", othersToken), ("Version", version)));
     }
 }
