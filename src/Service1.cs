@@ -37,7 +37,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey= Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3],tokenvalue[2],Token);
+                    string secretkey= Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3],tokenvalue[2],Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -208,7 +208,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -274,7 +274,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -497,7 +497,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -644,7 +644,7 @@ namespace LorneRex
             return returnvalue;
 
         }
-        public static string Secutiy_Chk(string Workshopid, string Iemi, string Macid, string Dat, string key, string Token)
+        public static string Security_Chk(string Workshopid, string Iemi, string Macid, string Dat, string key, string Token)
         {
             DateTime starttime = DateTime.Parse(Dat);
             DateTime endtime = DateTime.Now;
@@ -783,7 +783,7 @@ namespace LorneRex
                     returnvalue = "fail_token";
                     return returnvalue;
                 }
-                string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                 if (secretkey != "KEYVALOK")
                 {
                     returnvalue = secretkey;
@@ -869,7 +869,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Employeeid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1003,7 +1003,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Employeeid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1227,7 +1227,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Employeeid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1303,7 +1303,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1376,7 +1376,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1444,7 +1444,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1513,7 +1513,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1579,7 +1579,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1680,7 +1680,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1751,7 +1751,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Employeeid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Employeeid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1823,7 +1823,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1922,7 +1922,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -1998,7 +1998,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -2072,7 +2072,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
@@ -2143,7 +2143,7 @@ namespace LorneRex
                 tokenvalue = Decode(Token).Trim().Split(',');
                 if (tokenvalue[0].Equals(Workshopid) && tokenvalue[1].Equals("OEM.EXAMPLE"))
                 {
-                    string secretkey = Secutiy_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
+                    string secretkey = Security_Chk(Workshopid, Iemi, Macid, tokenvalue[3], tokenvalue[2], Token);
                     if (secretkey == "Timeout")
                     {
                         returnvalue = "Timeout";
