@@ -259,7 +259,7 @@ namespace LorneRex
 
         public string ForgetPassword(string Workshopid, string Iemi, string Macid, string Token)
         {
-            int authenticated = 0;
+            int locked = 0;
             DateTime LockTime = DateTime.Now;
             string returnvalue = "";
             int count = 0;
@@ -267,7 +267,7 @@ namespace LorneRex
             try
             {
                 string outp = "";
-                string dealermobileno = "";
+                string wkcountry = "";
                 string passworddb = "";
                 string[] tokenvalue;
 
@@ -288,7 +288,7 @@ namespace LorneRex
                         using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
                         {
                             string dealeremail = "";
-                            string dealermbmobileno = "";
+                            string dealermobileno = "";
                             int isAuthenticated = 0;
 
                             SqlCommand cmd = new SqlCommand("GetDealerDetails", con);
@@ -304,8 +304,8 @@ namespace LorneRex
                                     {
                                         isAuthenticated = Reader.GetInt32(0);
                                         dealeremail = Reader.GetString(2);
-                                        dealermbmobileno = Reader.GetString(3);
-                                        dealermobileno = Reader.GetString(5);
+                                        dealermobileno = Reader.GetString(3);
+                                        wkcountry = Reader.GetString(5);
                                     }
                                     Reader.Close();
                                     if (isAuthenticated == 1)
@@ -340,20 +340,20 @@ namespace LorneRex
                                                     {
                                                         while (Reader2.Read())
                                                         {
-                                                            authenticated = Reader2.GetInt32(0);
+                                                            locked = Reader2.GetInt32(0);
                                                             LockTime = Reader2.GetDateTime(1);
                                                         }
                                                         Reader2.Close();
                                                         DateTime dat = DateTime.Now;
                                                         string LoginTime = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
-                                                        DateTime Part1 = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
-                                                        TimeSpan ts = Part1.Subtract(LockTime);
-                                                        double seconds = (int)Math.Round(ts.TotalMinutes);
-                                                        if (authenticated == 1 && seconds < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
+                                                        DateTime TimeNow = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
+                                                        TimeSpan ts = TimeNow.Subtract(LockTime);
+                                                        double minutes = (int)Math.Round(ts.TotalMinutes);
+                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
                                                         {
                                                             string output = "otp_lock,";
-                                                            double secs = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - seconds;
-                                                            return output + secs.ToString();
+                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - minutes;
+                                                            return output + minutesLeft.ToString();
                                                         }
                                                         else
                                                         {
@@ -362,7 +362,7 @@ namespace LorneRex
                                                             cmd3.Parameters.AddWithValue("@Id", Workshopid);
                                                             cmd3.Parameters.AddWithValue("@Imei", Iemi);
                                                             cmd3.Parameters.AddWithValue("@MacId", Macid);
-                                                            cmd3.Parameters.AddWithValue("@dateTime", Part1);
+                                                            cmd3.Parameters.AddWithValue("@dateTime", TimeNow);
 
                                                             using (SqlDataReader Reader3 = cmd3.ExecuteReader())
                                                             {
@@ -393,9 +393,9 @@ namespace LorneRex
                                                     }
                                                 }
 
-                                                if (dealermobileno.Trim().ToUpper() == "INDIA")
+                                                if (wkcountry.Trim().ToUpper() == "INDIA")
                                                 {
-                                                     outp = GetOtp(passworddb, dealermbmobileno);
+                                                     outp = GetOtp(passworddb, dealermobileno);
                                                 }
                                                
                                                 int result = sendmail(dealeremail, passworddb);
@@ -990,7 +990,7 @@ namespace LorneRex
 
         public string GetPasswordEmployee(string Employeeid, string Iemi, string Macid, string Token)
         {
-            int authenticated = 0;
+            int locked = 0;
             DateTime LockTime = DateTime.Now;
             string returnvalue = "";
             int count = 0;
@@ -1070,20 +1070,20 @@ namespace LorneRex
                                                     {
                                                         while (Reader2.Read())
                                                         {
-                                                            authenticated = Reader2.GetInt32(0);
+                                                            locked = Reader2.GetInt32(0);
                                                             LockTime = Reader2.GetDateTime(1);
                                                         }
                                                         Reader2.Close();
                                                         DateTime dat = DateTime.Now;
                                                         string LoginTime = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
-                                                        DateTime Part1 = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
-                                                        TimeSpan ts = Part1.Subtract(LockTime);
-                                                        double seconds = (int)Math.Round(ts.TotalMinutes);
-                                                        if (authenticated == 1 && seconds < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
+                                                        DateTime TimeNow = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
+                                                        TimeSpan ts = TimeNow.Subtract(LockTime);
+                                                        double minutes = (int)Math.Round(ts.TotalMinutes);
+                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
                                                         {
                                                             string output = "otp_lock,";
-                                                            double secs = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - seconds;
-                                                            return output + secs.ToString();
+                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - minutes;
+                                                            return output + minutesLeft.ToString();
                                                         }
                                                         else
                                                         {
@@ -1092,7 +1092,7 @@ namespace LorneRex
                                                             cmd3.Parameters.AddWithValue("@Id", Employeeid);
                                                             cmd3.Parameters.AddWithValue("@Imei", Iemi);
                                                             cmd3.Parameters.AddWithValue("@MacId", Macid);
-                                                            cmd3.Parameters.AddWithValue("@dateTime", Part1);
+                                                            cmd3.Parameters.AddWithValue("@dateTime", TimeNow);
 
                                                             using (SqlDataReader Reader3 = cmd3.ExecuteReader())
                                                             {
