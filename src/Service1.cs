@@ -48,7 +48,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             string dealeremail = "";
                             string dealermobileno = "";
@@ -219,7 +219,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetAlLatestFirmwareVersion", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -285,7 +285,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             string dealeremail = "";
                             string dealermobileno = "";
@@ -348,12 +348,11 @@ namespace LorneRex
                                                         string LoginTime = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
                                                         DateTime TimeNow = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
                                                         TimeSpan ts = TimeNow.Subtract(LockTime);
-                                                        double minutes = (int)Math.Round(ts.TotalMinutes);
-                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
+                                                        double minutes = Math.Round(ts.TotalMinutes);
+                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"]))
                                                         {
-                                                            string output = "otp_lock,";
-                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - minutes;
-                                                            return output + minutesLeft.ToString();
+                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"]) - minutes;
+                                                            return "otp_lock," + minutesLeft.ToString();
                                                         }
                                                         else
                                                         {
@@ -509,7 +508,7 @@ namespace LorneRex
                     else if (secretkey == "KEYVALOK")
                     {
 
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                            
 
@@ -611,7 +610,7 @@ namespace LorneRex
                 Guid GUIDstring = Guid.NewGuid();
                 string datetimestring = DateTime.Now.ToString();
                 Tokenvalue = Encode(Userid + "," + Url + "," + GUIDstring.ToString() + "," + datetimestring);
-                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                 {
                     SqlCommand cmd = new SqlCommand("InsertEliteToken", con);
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -652,11 +651,11 @@ namespace LorneRex
 
             double minutes = endtime.Subtract(starttime).TotalMinutes;
             //60 minutes time check; a token dated after now is not one this service made
-            if (float.Parse(minutes.ToString()) > 60 || minutes < 0)
+            if (minutes > 60 || minutes < 0)
                 return "Timeout";
             else
             {
-                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                 {
                     SqlCommand cmd = new SqlCommand("EliteGetIemiKey", con);
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -688,8 +687,6 @@ namespace LorneRex
         {
             try
             {
-                string toEncrypt = data;
-
                 // We want to have a well-known Initialization Vector (IV) so that we could encode and descode in different sessions
                 // retaining the same encryption key
                 const string IV = "abcdefgh";
@@ -698,11 +695,9 @@ namespace LorneRex
                 const string KEY = "hgfedcba";
 
                 // Here we encode the string we need to encrypt and initialize the byte buffer returned to the caller
-                byte[] key = new byte[0];
-                key = Encoding.UTF8.GetBytes(KEY);
-                byte[] IVarray = new byte[0];
-                IVarray = Encoding.UTF8.GetBytes(IV);
-                byte[] buffer = Encoding.UTF8.GetBytes(toEncrypt);
+                byte[] key = Encoding.UTF8.GetBytes(KEY);
+                byte[] IVarray = Encoding.UTF8.GetBytes(IV);
+                byte[] buffer = Encoding.UTF8.GetBytes(data);
 
                 // Now we encrypt the input string with the key and the IV specified
                 using (DESCryptoServiceProvider provider = new DESCryptoServiceProvider())
@@ -729,23 +724,17 @@ namespace LorneRex
 
             try
             {
-                // This is the string to decode
-                string toDecode = data;
-
                 // The initialization key, similarly to the IV, needs to be retrievable in a deterministic way
                 const string IV = "abcdefgh";
 
                 // The initialization key is the reverse of the IV, which again is pretty unsafe
                 const string KEY = "hgfedcba";
 
-                byte[] key = new byte[0];
-                key = Encoding.UTF8.GetBytes(KEY);
-                byte[] IVarray = new byte[0];
-                IVarray = Encoding.UTF8.GetBytes(IV);
+                byte[] key = Encoding.UTF8.GetBytes(KEY);
+                byte[] IVarray = Encoding.UTF8.GetBytes(IV);
 
                 // Here we decode the input string from base64 and initialize the byte buffer we are going to use to Decode it
-                byte[] buffer = new byte[toDecode.Replace(" ", "+").Length];
-                buffer = Convert.FromBase64String(toDecode.Replace(" ", "+"));
+                byte[] buffer = Convert.FromBase64String(data.Replace(" ", "+"));
 
                 // Here we decrypt the decoded input string with the key and the IV specified
                 using (DESCryptoServiceProvider provider = new DESCryptoServiceProvider())
@@ -791,14 +780,13 @@ namespace LorneRex
                 }
 
                 string path = "";
-                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"].ToString()))
+                using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"]))
                 {
                     using (SqlCommand cmd = new SqlCommand("GetFirmwareFileLinkAL", con))
                     {
 
                         con.Open();
                         cmd.CommandType = CommandType.StoredProcedure;
-                        cmd.Connection = con;
                         cmd.Parameters.AddWithValue("@Version", Version);
                         using (SqlDataReader Reader = cmd.ExecuteReader())
                         {
@@ -829,8 +817,7 @@ namespace LorneRex
                 }
 
                 string keyPath = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "northwind-software-management-firebase-adminsdk.json");
-                bool pathExists = System.IO.File.Exists(keyPath);
-                if (!pathExists)
+                if (!File.Exists(keyPath))
                 {
                     returnvalue = "fail";
                     return returnvalue;
@@ -840,7 +827,6 @@ namespace LorneRex
                 
 
                 var credential = GoogleCredential.FromFile(keyPath);
-                var storage = StorageClient.Create(credential);
 
                 // Define request parameters.
                 var urlSigner = UrlSigner.FromCredential(credential);
@@ -880,7 +866,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             string employeeemail = "";
                             string employeemobilenumber = "";
@@ -1014,7 +1000,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             string employeeemail = "";
                             string employeemobilenumber = "";
@@ -1078,12 +1064,11 @@ namespace LorneRex
                                                         string LoginTime = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
                                                         DateTime TimeNow = DateTime.ParseExact(LoginTime, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
                                                         TimeSpan ts = TimeNow.Subtract(LockTime);
-                                                        double minutes = (int)Math.Round(ts.TotalMinutes);
-                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()))
+                                                        double minutes = Math.Round(ts.TotalMinutes);
+                                                        if (locked == 1 && minutes < double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"]))
                                                         {
-                                                            string output = "otp_lock,";
-                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"].ToString()) - minutes;
-                                                            return output + minutesLeft.ToString();
+                                                            double minutesLeft = double.Parse(ConfigurationManager.AppSettings["str_lock_timeOut_in_min"]) - minutes;
+                                                            return "otp_lock," + minutesLeft.ToString();
                                                         }
                                                         else
                                                         {
@@ -1238,7 +1223,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
 
                             SqlCommand cmd = new SqlCommand("CheckAuthenticateEmployee", con);
@@ -1314,7 +1299,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetToolDetailsBySerialNo", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1387,7 +1372,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetPermittedActivitiesById", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1455,7 +1440,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("AssignImeiToTool", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1475,7 +1460,6 @@ namespace LorneRex
                             }
                             else
                             {
-                                returnvalue = "fail";
                                 returnvalue = ret;
                             }
                      
@@ -1524,7 +1508,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("InsertSftUpdateLog", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1592,7 +1576,7 @@ namespace LorneRex
                     {
 
 
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url_bin"]))
                         {
 
                             SqlCommand cmd = new SqlCommand("CheckIfLatestVersion", con);
@@ -1691,7 +1675,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetAllDatasetNamesForWorkshop", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1762,7 +1746,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetDatasetNameForEmployee", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1835,7 +1819,7 @@ namespace LorneRex
                     else if (secretkey == "KEYVALOK")
                     {
                         string fileBlobpath = "";
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("GetDatasetFilePath", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -1868,8 +1852,7 @@ namespace LorneRex
                             return returnvalue;
                         }
                         string keyPath = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "northwind-software-management-firebase-adminsdk.json");
-                        bool pathExists = System.IO.File.Exists(keyPath);
-                        if (!pathExists)
+                        if (!File.Exists(keyPath))
                         {
                             returnvalue = "fail";
                             return returnvalue;
@@ -1879,7 +1862,6 @@ namespace LorneRex
                         string objectName = arr1[1];
 
                         var credential = GoogleCredential.FromFile(keyPath);
-                        var storage = StorageClient.Create(credential);
 
                         // Define request parameters.
                         var urlSigner = UrlSigner.FromCredential(credential);
@@ -1933,7 +1915,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("InsertFlashingAndDtcReport", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -2009,7 +1991,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("InsertFlashingReportNew", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -2083,7 +2065,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("InsertDtcWithToolSerialNo", con);
                             cmd.CommandType = CommandType.StoredProcedure;
@@ -2154,7 +2136,7 @@ namespace LorneRex
                     }
                     else if (secretkey == "KEYVALOK")
                     {
-                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"].ToString()))
+                        using (SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["str_url"]))
                         {
                             SqlCommand cmd = new SqlCommand("InsertDtc", con);
                             cmd.CommandType = CommandType.StoredProcedure;
