@@ -409,8 +409,8 @@ namespace LorneRex
                                                     cmd5.Parameters.AddWithValue("@MacId", Macid);
                                                     using (SqlDataReader Reader2 = cmd5.ExecuteReader())
                                                     {
-                                                        DateTime LockTimeNow = DateTime.Now;
-                                                        string LoginTimeNow = LockTimeNow.ToString("MM/dd/yyyy hh:mm:ss tt");
+                                                        DateTime dat = DateTime.Now;
+                                                        string LoginTimeNow = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
                                                         DateTime TimeNow = DateTime.ParseExact(LoginTimeNow, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
                                                         if (Reader2.HasRows)
                                                         {
@@ -1124,8 +1124,8 @@ namespace LorneRex
                                                     cmd5.Parameters.AddWithValue("@MacId", Macid);
                                                     using (SqlDataReader Reader2 = cmd5.ExecuteReader())
                                                     {
-                                                        DateTime LockTimeNow = DateTime.Now;
-                                                        string LoginTimeNow = LockTimeNow.ToString("MM/dd/yyyy hh:mm:ss tt");
+                                                        DateTime dat = DateTime.Now;
+                                                        string LoginTimeNow = dat.ToString("MM/dd/yyyy hh:mm:ss tt");
                                                         DateTime TimeNow = DateTime.ParseExact(LoginTimeNow, "MM/dd/yyyy hh:mm:ss tt", new CultureInfo("en-US"));
                                                         if (Reader2.HasRows)
                                                         {
